@@ -1,0 +1,11 @@
+namespace Plugin.EvbeNor.App.Interfaces
+{
+    public interface IBeInTouchActionHandler
+    {
+        void Close();
+
+        void Connect();
+
+        void Restart();
+    }
+}

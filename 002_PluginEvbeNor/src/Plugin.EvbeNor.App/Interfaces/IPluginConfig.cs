@@ -1,0 +1,7 @@
+namespace Plugin.EvbeNor.App.Interfaces
+{
+    public interface IPluginConfig
+    {
+        bool OpenDiagnostic { get; set; }
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Security.Cryptography;
+using System.Windows;
+using Plugin.EvbeNor.App.Extensions;
+using Plugin.EvbeNor.App.Helpers;
+using Plugin.EvbeNor.App.Helpers.Config;
+using Plugin.EvbeNor.App.Models;
+using Plugin.EvbeNor.App.Wpf.Views.Configs;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using ReactiveUI.Validation.Abstractions;
+using ReactiveUI.Validation.Contexts;
+using Resto.Front.Api.UI;
+using Serilog;
+
+#nullable enable
+namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
+{
+    public sealed class WebServerConfiguratorViewModel : ReactiveObject, IValidatableViewModel
+    {
+        private readonly CompositeDisposable _disposables;
+        private readonly WebServerConfiguratorView _view;
+        private readonly IViewManager _viewManager;
+        private readonly ObservableAsPropertyHelper<IEnumerable<string>?> _ipItems;
+
+        [Reactive] public int Port { get; set; }
+        [Reactive] public string? DemoIp { get; set; }
+        [Reactive] public bool EnabledDemo { get; set; }
+
+        public IEnumerable<string>? IpItems => _ipItems?.Value;
+
+        public ValidationContext ValidationContext { get; }
+
+        public WebServerConfig Config
+        {
+            get => new()
+            {
+                DemoIp = DemoIp,
+                EnabledDemo = EnabledDemo,
+                Port = Port,
+                Ips = IpItems?.ToArray() ?? Enumerable.Empty<string>().ToArray(),
+            };
+            set
+            {
+                DemoIp = value.DemoIp;
+                EnabledDemo = value.EnabledDemo;
+                Port = value.Port;
+            }
+        }
+
+        public ReactiveCommand<Unit, Unit> ApplyCommand { get; }
+        public ReactiveCommand<Unit, Unit> DemoIpClearCommand { get; }
+        public ReactiveCommand<Unit, Unit> PortClearCommand { get; }
+        public ReactiveCommand<Unit, Unit> LoadConfigCommand { get; }
+        public ReactiveCommand<Unit, IEnumerable<string>> LoadAccessIpItemsCommand { get; }
+        public ReactiveCommand<Unit, Unit> CloseCommand;
+
+        public IObservable<bool> CanApplyObservable => this
+            .WhenAnyValue(x => x.DemoIp, x => x.EnabledDemo, x => x.Port, x => x.IpItems, CanApply);
+
+        public IObservable<bool> CanPortClearObservable => this
+            .WhenAnyValue(x => x.Port, item => item != WebServerConfig.Default.Port);
+            
+        public IObservable<bool> CanDemoIpClearObservable => this
+            .WhenAnyValue(x => x.DemoIp, x => x.EnabledDemo, CanDemoIpClear);
+
+        public IObservable<Unit> LoadConfig() => Observable.Start(() =>
+        {
+            _view.Dispatcher.Invoke(() => { Config = new WebServerConfigHelper().Load(); });
+        });
+            
+        public IObservable<IEnumerable<string>> LoadAccessIpItems() => Observable.Start(() =>
+            WebServerConfigHelper.GetHostAddressList().AsEnumerable());
+            
+        public IObservable<Unit> PortClear() => Observable.Start(() =>
+        {
+            _view.Dispatcher.Invoke(() => { Port = WebServerConfig.Default.Port; });
+        });
+            
+        public IObservable<Unit> DemoIpClear() => Observable.Start(() =>
+        {
+            _view.Dispatcher.Invoke(() => { DemoIp = IpItems?.FirstOrDefault(); });
+        });
+
+        public IObservable<Unit> ConfigSave() => Observable.Start(() =>
+        {
+            if (_viewManager?.ShowCheckPermissionPopup(_view) is false)
+                return;
+
+            var config = Config;
+            new WebServerConfigHelper().Save(config);
+
+            PluginContext.AppCache.Remove("WebServerConfig");
+            PluginContext.AppCache.Add(
+                "WebServerConfig",
+                config,
+                new Microsoft.Extensions.Caching.Memory.MemoryCacheEntryOptions()
+                {
+                    AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(1)
+                }
+            );
+
+            PluginContext.WebServerHandler.Restart(Port);
+            BeInTouchConnectHelper.ClearConnect();
+            BeInTouchConnectHelper.Connect();
+            PluginContext.ViewSession.Close();
+        });
+            
+        private bool CanApply(string? demoIp, bool enabledDemo, int port, IEnumerable<string>? ipItems)
+        {
+            if (port is < 0 or > 65535)
+            {
+                return false;
+            }
+
+            return enabledDemo
+                ? IPAddress.TryParse(demoIp, out _)
+                : IPAddress.TryParse(ipItems?.FirstOrDefault(), out _);
+        }
+            
+        private bool CanDemoIpClear(string? demoIp, bool enabledDemo)
+        {
+            return enabledDemo && demoIp != IpItems?.FirstOrDefault();
+        }
+    }
+}

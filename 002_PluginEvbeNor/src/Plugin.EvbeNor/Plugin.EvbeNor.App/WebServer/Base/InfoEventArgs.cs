@@ -1,0 +1,6 @@
+namespace Plugin.EvbeNor.App.WebServer.Base;
+
+public class InfoEventArgs
+{
+	public string Message { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Plugin.EvbeNor.App.WebServer.Base;
+
+public class RouteEventArgs
+{
+	public RequestParams RequestParams { get; set; }
+}
