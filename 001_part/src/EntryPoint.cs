@@ -24,7 +24,7 @@ namespace Plugin
             {
                 InitializeComponents();
                 ViewSession.Initialize();
-                BeInTouch.Main.Run(subscriptions);
+                EvbeNor.Main.Run(subscriptions);
             }
             catch (Exception exception)
             {
@@ -40,7 +40,7 @@ namespace Plugin
 
         private static void InitializeLogger()
         {
-            var config = new BeInTouchConfigHelper().Load("dev");
+            var config = new EvbeNorConfigHelper().Load("dev");
             var configToken = config.Token;
 
             var termId = PluginContext.Operations.GetHostTerminal()?.Id.ToString();
@@ -91,7 +91,7 @@ namespace Plugin
         {
             try
             {
-                BeInTouch.Main.Stop();
+                EvbeNor.Main.Stop();
             }
             catch (Exception exception)
             {

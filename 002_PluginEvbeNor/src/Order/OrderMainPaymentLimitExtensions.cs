@@ -1,5 +1,4 @@
 using Clients.IikoCard.Pos.Models;
-using Plugin.EvbeNor.App.Helpers.Order;
 using Polly;
 using Polly.Retry;
 using Polly.Timeout;

@@ -1,4 +1,3 @@
-using Plugin.EvbeNor.App.Clients;
 using Plugin.EvbeNor.App.Handlers;
 using Plugin.EvbeNor.App.Helpers;
 using Plugin.EvbeNor.App.Processors;
@@ -36,12 +35,12 @@ namespace Plugin.EvbeNor
 
                     if (bitTokenValidationRuleResult.IsValid)
                     {
-                        var connectResponse = BeInTouchConnectHelper.Connect();
+                        var connectResponse = EvbeNorConnectHelper.Connect();
 
                         if (connectResponse is null || !connectResponse.IsSuccess)
                         {
                             PluginContext.ViewSession.ShowView(
-                                () => new BeInTouchConfiguratorView(null));
+                                () => new EvbeNorConfiguratorView(null));
                         }
                         else
                         {
@@ -51,7 +50,7 @@ namespace Plugin.EvbeNor
                     else
                     {
                         PluginContext.ViewSession.ShowView(
-                            () => new BeInTouchConfiguratorView(null));
+                            () => new EvbeNorConfiguratorView(null));
                     }
                 }
                 catch (Exception exception)

@@ -6,7 +6,6 @@ using LazyCache;
 using LazyCache.Providers;
 using Ninject;
 using Ninject.Modules;
-using Plugin.EvbeNor.App.Clients;
 using Plugin.EvbeNor.App.DependencyInjection.Controllers;
 using Plugin.EvbeNor.App.DependencyInjection.Modules;
 using Plugin.EvbeNor.App.Interfaces;

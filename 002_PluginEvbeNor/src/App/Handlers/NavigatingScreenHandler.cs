@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using System.Reactive.Disposables;
-using Clients.EvbeNor.Interfaces;
-using Clients.EvbeNor.Models;
+using Clients.BeInTouch.Interfaces;
+using Clients.BeInTouch.Models;
 using Plugin.EvbeNor.App.Extensions;
 using Plugin.EvbeNor.App.Extensions.Order;
 using Plugin.EvbeNor.App.Wpf.Views;

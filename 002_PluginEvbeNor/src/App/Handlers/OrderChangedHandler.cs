@@ -9,7 +9,7 @@ using Plugin.EvbeNor.App.Extensions.Order;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Exceptions;
 using Serilog;
-using static Plugin.EvbeNor.App.PluginContext;
+using static Plugin.EvbeNor.PluginContext;
 using IDeliveryOrder = Resto.Front.Api.Data.Orders.IDeliveryOrder;
 using IEntity = Resto.Front.Api.Data.Common.IEntity;
 using IOrder = Resto.Front.Api.Data.Orders.IOrder;

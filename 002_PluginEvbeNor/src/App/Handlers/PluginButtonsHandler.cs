@@ -2,13 +2,12 @@ using System;
 using System.Reactive.Disposables;
 using System.Windows;
 using Plugin.EvbeNor.App.Helpers;
-using Plugin.EvbeNor.App.Wpf.Commands;
 using Plugin.EvbeNor.App.Wpf.Views.Configs;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.UICustomization;
 using Serilog;
-using static Plugin.EvbeNor.App.PluginContext;
+using static Plugin.EvbeNor.PluginContext;
 
 namespace Plugin.EvbeNor.App.Handlers
 {

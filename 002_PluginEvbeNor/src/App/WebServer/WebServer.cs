@@ -235,7 +235,7 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
                 var guestInfo = args.RequestParams.GetParam("guest", string.Empty);
-                var departmentCode = args.RequestParams.GetParam<string>("guest", null) ?? PluginContext.ConnectionConfig.Key;
+                var departmentCode = args.RequestParams.GetParam("key", null) ?? PluginContext.ConnectionConfig.Key;
                 AddGuestAction(clientSocket, orderId, guestInfo, departmentCode);
             }
             catch (Exception exception)

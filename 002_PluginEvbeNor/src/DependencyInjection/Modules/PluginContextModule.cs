@@ -62,7 +62,7 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Modules
 
             Bind<IBeInTouchConfig>()
                 .ToMethod((context) => PluginContext.AppCache
-                    .GetOrAdd("BeInTouchConfig", () => new BeInTouchConfigHelper().Load("dev"), DateTimeOffset.Now.AddMinutes(10)));
+                    .GetOrAdd("BeInTouchConfig", () => new EvbeNorConfigHelper().Load("dev"), DateTimeOffset.Now.AddMinutes(10)));
 
             Bind<IWebServerConfig>()
                 .ToMethod((context) => PluginContext.AppCache

@@ -1,4 +1,3 @@
-using Clients.IikoCard.Pos.Callback;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;

@@ -3,7 +3,6 @@ using System.Runtime.Remoting;
 using LazyCache;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
-using Plugin.EvbeNor.App.Builders;
 using Plugin.EvbeNor.App.Models;
 using Polly;
 using Resto.Front.Api;

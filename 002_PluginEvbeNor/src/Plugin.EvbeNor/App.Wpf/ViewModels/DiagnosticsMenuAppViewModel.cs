@@ -9,7 +9,6 @@ using System.Threading;
 using Plugin.EvbeNor.App.Models;
 using Plugin.EvbeNor.App.Wpf.Views;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using ReactiveUI.Validation.Abstractions;
 using ReactiveUI.Validation.Contexts;
 using ReactiveUI.Validation.Extensions;

@@ -1,7 +1,7 @@
 #region namespaces
 
-using Clients.EvbeNor;
-using Clients.EvbeNor.Helpers;
+using Clients.BeInTouch;
+using Clients.BeInTouch.Helpers;
 using Clients.IikoCard.Pos.Exceptions;
 using Clients.IikoCard.Pos.Models;
 using Newtonsoft.Json;
@@ -10,7 +10,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Print;
 using Resto.Front.Api.Exceptions;
 using Plugin.EvbeNor.App.Interfaces;
-using Plugin.EvbeNor.App.Enums.DataBase;
 using Plugin.EvbeNor.App.Extensions;
 using Plugin.EvbeNor.App.Extensions.Order;
 using RestSharp;
@@ -18,7 +17,7 @@ using Serilog;
 using System;
 using System.Linq;
 using System.Net.Sockets;
-using System.Security.Authentication;
+using AuthenticationException = System.Security.Authentication.AuthenticationException;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
-using Clients.EvbeNor.Models;
+using Clients.BeInTouch.Models;
 using Plugin.EvbeNor.App.Extensions;
 using LazyCache;
 using Serilog;

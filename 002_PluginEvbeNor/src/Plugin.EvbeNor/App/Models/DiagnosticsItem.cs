@@ -18,7 +18,7 @@ namespace Plugin.EvbeNor.App.Models
 
         public System.Windows.Media.SolidColorBrush StatusColorBrush => Status switch
         {
-            DiagnosticsStatus.Ok => new SolidColorBrush(_green),
+            DiagnosticsStatus.Success => new SolidColorBrush(_green),
             DiagnosticsStatus.Error => new SolidColorBrush(_red),
             _ => new SolidColorBrush(_yellow),
         };

@@ -3,13 +3,13 @@ namespace Plugin.EvbeNor.App.Models
     using System;
     using System.Xml.Serialization;
 
-    using Clients.EvbeNor.Models;
+    using Clients.BeInTouch.Models;
 
     using Newtonsoft.Json;
 
     using Plugin.EvbeNor.App.Interfaces;
 
-    public class EvbeNorConfig : IEvbeNorConfig
+    public class EvbeNorConfig : IBeInTouchConfig
     {
         [JsonProperty("plugin_auth_token")]
         [XmlElement]
@@ -23,9 +23,9 @@ namespace Plugin.EvbeNor.App.Models
         [XmlIgnore]
         public string CableServer => new UriBuilder(Server) { Path = "cable" }.Uri.AbsoluteUri;
 
-        public EvbeNorSettings ToEvbeNorSettings()
+        public BeInTouchSettings ToBeInTouchSettings()
         {
-            return new EvbeNorSettings
+            return new BeInTouchSettings
             {
                 AuthToken = Token,
                 BaseUri = new Uri(Server),

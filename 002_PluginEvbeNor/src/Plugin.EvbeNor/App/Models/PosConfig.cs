@@ -4,8 +4,8 @@ namespace Plugin.EvbeNor.App.Models
     using System.Security.Cryptography;
     using System.Xml.Serialization;
 
-    using Clients.EvbeNor.Helpers;
-    using Clients.EvbeNor.Models;
+    using Clients.BeInTouch.Helpers;
+    using Clients.BeInTouch.Models;
 
     using Clients.IikoCard.Pos.Interfaces;
     using Clients.IikoCard.Pos.Models.Configs;

@@ -1,4 +1,3 @@
-using Plugin.EvbeNor.App.Helpers.Order;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using System;

@@ -1,5 +1,5 @@
 using System;
-using Clients.EvbeNor.Models;
+using Clients.BeInTouch.Models;
 using Plugin.EvbeNor.App.Models.Config;
 using Serilog;
 

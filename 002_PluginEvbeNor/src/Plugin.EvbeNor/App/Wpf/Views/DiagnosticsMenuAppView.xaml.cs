@@ -32,7 +32,7 @@ namespace Plugin.EvbeNor.App.Wpf.Views
         {
             InitializeComponent();
 
-            this.SetLanguageDictionary();
+            CultureHelper.SetLanguageDictionary(this);
 
             ViewModel = new DiagnosticsMenuAppViewModel(diagnostic, this);
 

@@ -16,7 +16,7 @@ using Plugin.EvbeNor.App.Wpf.Enums;
 using Plugin.EvbeNor.App.Wpf.ValidationRules;
 using Plugin.EvbeNor.App.Wpf.Views.Configs;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using ReactiveUI.Validation.Abstractions;
 using ReactiveUI.Validation.Contexts;
 using ReactiveUI.Validation.States;
@@ -26,21 +26,21 @@ using Serilog;
 #nullable enable
 namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
 {
-    public sealed class BeInTouchConfiguratorViewModel : ReactiveObject, IValidatableViewModel
+    public sealed partial class EvbeNorConfiguratorViewModel : ReactiveObject, IValidatableViewModel
     {
         private readonly CompositeDisposable _disposables;
-        private readonly BeInTouchConfiguratorView _view;
+        private readonly EvbeNorConfiguratorView _view;
         private readonly IViewManager _viewManager;
 
-        [Reactive] public string? Server { get; set; }
-        [Reactive] public string? CableServer { get; set; }
-        [Reactive] public string? Token { get; set; }
-        [Reactive] public AccessStatus Access { get; set; }
-        [Reactive] public bool OpenDiagnostic { get; set; }
+        [Reactive] public partial string? Server { get; set; }
+        [Reactive] public partial string? CableServer { get; set; }
+        [Reactive] public partial string? Token { get; set; }
+        [Reactive] public partial AccessStatus Access { get; set; }
+        [Reactive] public partial bool OpenDiagnostic { get; set; }
 
         public ValidationContext ValidationContext { get; }
 
-        public BeInTouchConfig Config
+        public EvbeNorConfig Config
         {
             get => new()
             {
@@ -61,6 +61,40 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
         public ReactiveCommand<Unit, Unit> LoadConfigCommand { get; }
         public ReactiveCommand<Unit, Unit> CloseCommand;
 
+        public EvbeNorConfiguratorViewModel(IViewManager viewManager, EvbeNorConfiguratorView view)
+        {
+            try
+            {
+                _viewManager = viewManager;
+                _view = view;
+                ValidationContext = new ValidationContext();
+
+                ApplyCommand = ReactiveCommand.CreateFromObservable(ConfigSave, CanApplyObservable);
+                VerificationCommand = ReactiveCommand.CreateFromObservable(CheckAccess, CanVerificationObservable);
+                TokenClearCommand = ReactiveCommand.CreateFromObservable(TokenClear, CanTokenClearObservable);
+                LoadConfigCommand = ReactiveCommand.CreateFromObservable(LoadConfig);
+                CloseCommand = ReactiveCommand.Create(() => PluginContext.ViewSession.Close());
+
+                _disposables = new CompositeDisposable
+                {
+                    this.WhenAnyValue(x => x.Token).Subscribe(TokenModified),
+                    ApplyCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    VerificationCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    TokenClearCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    LoadConfigCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    CloseCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message))
+                };
+
+                LoadConfigCommand.Execute().Subscribe();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, ex.Message);
+
+                PluginContext.ViewSession.Close();
+            }
+        }
+
         public IObservable<bool> CanApplyObservable => this
             .WhenAnyValue(x => x.Access, x => x is AccessStatus.Success);
         
@@ -79,7 +113,7 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
         {
             _view.Dispatcher.Invoke(() =>
             {
-                Config = new BeInTouchConfigHelper().Load("dev");
+                Config = new EvbeNorConfigHelper().Load("dev");
                 OpenDiagnostic = new PluginConfigHelper().Load().OpenDiagnostic;
             });
         });
@@ -124,7 +158,7 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
                 return;
 
             var config = Config;
-            new BeInTouchConfigHelper().Save(config);
+            new EvbeNorConfigHelper().Save(config);
             
             PluginContext.AppCache.Remove("BeInTouchConfig");
             PluginContext.AppCache.Add(
@@ -150,7 +184,7 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
                 }
             );
             
-            BeInTouchConnectHelper.ClearConnect();
+            EvbeNorConnectHelper.ClearConnect();
             PluginContext.BeInTouchActionHandler.Restart();
             PluginContext.ViewSession.Close();
         });

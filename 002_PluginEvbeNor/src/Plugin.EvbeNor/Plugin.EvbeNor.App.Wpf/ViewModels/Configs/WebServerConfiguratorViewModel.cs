@@ -16,7 +16,7 @@ using Plugin.EvbeNor.App.Helpers.Config;
 using Plugin.EvbeNor.App.Models;
 using Plugin.EvbeNor.App.Wpf.Views.Configs;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using ReactiveUI.Validation.Abstractions;
 using ReactiveUI.Validation.Contexts;
 using Resto.Front.Api.UI;
@@ -25,16 +25,16 @@ using Serilog;
 #nullable enable
 namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
 {
-    public sealed class WebServerConfiguratorViewModel : ReactiveObject, IValidatableViewModel
+    public sealed partial class WebServerConfiguratorViewModel : ReactiveObject, IValidatableViewModel
     {
         private readonly CompositeDisposable _disposables;
         private readonly WebServerConfiguratorView _view;
         private readonly IViewManager _viewManager;
         private readonly ObservableAsPropertyHelper<IEnumerable<string>?> _ipItems;
 
-        [Reactive] public int Port { get; set; }
-        [Reactive] public string? DemoIp { get; set; }
-        [Reactive] public bool EnabledDemo { get; set; }
+        [Reactive] public partial int Port { get; set; }
+        [Reactive] public partial string? DemoIp { get; set; }
+        [Reactive] public partial bool EnabledDemo { get; set; }
 
         public IEnumerable<string>? IpItems => _ipItems?.Value;
 
@@ -63,6 +63,45 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
         public ReactiveCommand<Unit, Unit> LoadConfigCommand { get; }
         public ReactiveCommand<Unit, IEnumerable<string>> LoadAccessIpItemsCommand { get; }
         public ReactiveCommand<Unit, Unit> CloseCommand;
+
+        public WebServerConfiguratorViewModel(IViewManager viewManager, WebServerConfiguratorView view)
+        {
+            try
+            {
+                _viewManager = viewManager;
+                _view = view;
+                ValidationContext = new ValidationContext();
+
+                ApplyCommand = ReactiveCommand.CreateFromObservable(ConfigSave, CanApplyObservable);
+                DemoIpClearCommand = ReactiveCommand.CreateFromObservable(DemoIpClear, CanDemoIpClearObservable);
+                PortClearCommand = ReactiveCommand.CreateFromObservable(PortClear, CanPortClearObservable);
+                LoadConfigCommand = ReactiveCommand.CreateFromObservable(LoadConfig);
+                LoadAccessIpItemsCommand = ReactiveCommand.CreateFromObservable(LoadAccessIpItems);
+                CloseCommand = ReactiveCommand.Create(() => PluginContext.ViewSession.Close());
+
+                _ipItems = LoadAccessIpItemsCommand
+                    .ToProperty(this, x => x.IpItems, scheduler: RxApp.MainThreadScheduler);
+
+                _disposables = new CompositeDisposable
+                {
+                    ApplyCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    DemoIpClearCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    PortClearCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    LoadConfigCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    LoadAccessIpItemsCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message)),
+                    CloseCommand.ThrownExceptions.Subscribe(ex => Log.Error(ex, ex.Message))
+                };
+
+                LoadConfigCommand.Execute().Subscribe();
+                LoadAccessIpItemsCommand.Execute().Subscribe();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, ex.Message);
+
+                PluginContext.ViewSession.Close();
+            }
+        }
 
         public IObservable<bool> CanApplyObservable => this
             .WhenAnyValue(x => x.DemoIp, x => x.EnabledDemo, x => x.Port, x => x.IpItems, CanApply);
@@ -110,8 +149,8 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
             );
 
             PluginContext.WebServerHandler.Restart(Port);
-            BeInTouchConnectHelper.ClearConnect();
-            BeInTouchConnectHelper.Connect();
+            EvbeNorConnectHelper.ClearConnect();
+            EvbeNorConnectHelper.Connect();
             PluginContext.ViewSession.Close();
         });
             
