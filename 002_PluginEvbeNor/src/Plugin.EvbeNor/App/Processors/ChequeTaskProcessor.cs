@@ -19,6 +19,7 @@ namespace Plugin.EvbeNor.App.Processors
     using global::Serilog;
 
     using Plugin.EvbeNor.App.Extensions.Order;
+    using PluginContext = Plugin.EvbeNor.PluginContext;
 
     public sealed class ChequeTaskProcessor : MarshalByRefObject, IChequeTaskProcessor
     {
