@@ -201,6 +201,8 @@ app.MapPost("/control/push", async (HttpContext context) =>
     return Json(new JsonObject { ["sent"] = sent, ["message"] = message });
 });
 
+// Close the cables on shutdown (else the graceful stop waits for them).
+app.Lifetime.ApplicationStopping.Register(() => { lock (cables) foreach (var cable in cables) cable.Socket.Abort(); });
 Pos.MapPos(app.MapGroup("/").RequireHost("*:" + Setting("pos-port", "BIT_POS_PORT", "7001")), data);
 app.Run();
 

@@ -130,8 +130,7 @@ namespace Awesome.ActionCable
                     WebSocketReceiveResult result;
                     do
                     {
-                        // The server pings every 3 s: a silent socket is stale (as ActionCable's own monitor has it), so give up and reconnect.
-                        // (Mono's ClientWebSocket neither notices a dropped server nor honours a cancelled receive.)
+                        // The server pings every 3 s: a socket silent for longer is stale (as ActionCable's own monitor has it): drop it, reconnect.
                         var receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
                         if (await Task.WhenAny(receive, Task.Delay(StaleAfter, token)).ConfigureAwait(false) != receive)
                         {
