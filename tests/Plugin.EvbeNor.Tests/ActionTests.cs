@@ -69,5 +69,22 @@ namespace Plugin.EvbeNor.Tests
             Assert.Single(Harness.Received("guest", order.Id));
             Assert.Single(Harness.Received("bonus_limit", order.Id));
         }
+
+        [Fact]
+        public void CheckIn_OnASplitOrder_ChecksInEveryPart_AndAnUnknownOrderGetsAnException()
+        {
+            _front.AddClient("Гость", Harness.Phone);
+            var split = _front.CreateOrder(("Пицца", 100m, 1m), ("Чай", 50m, 1m));
+            split.SetParentId(split.Id, PluginContext.Operations);
+            var parts = _front.SplitByCashRegisters(split.Id);
+            Guid checkIn = Guid.NewGuid(), checkInUnknown = Guid.NewGuid();
+
+            Harness.Push("check_in", new { transaction_id = checkIn, order_iiko_id = split.Id, guest_phone = Harness.Phone });
+            Harness.Push("check_in", new { transaction_id = checkInUnknown, order_iiko_id = Guid.NewGuid(), guest_phone = Harness.Phone });
+
+            Assert.True(Harness.Eventually(() => Replied(checkIn, "check_in_info") && Replied(checkInUnknown, "check_in_exception"), 30));
+            Assert.Equal(150m, (decimal)Harness.Received("cable", checkIn).Single()["body"]["bonus_limit"]);
+            Assert.All(parts, part => Assert.Single(part.GetCurrentVersion().CustomerIds));
+        }
     }
 }

@@ -40,17 +40,21 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void Bill_OfAnOrderWithAGuest_HasNothingAtTheFoot()
+        public void Bill_OfAnOrderWithAGuest_HasNothingAtTheFoot_AndWithoutAJoinUsUrl_AnEmptyFoot()
         {
             var front = Harness.Front();
             using (new OrderChangedHandler())
             {
                 var order = front.CreateOrder(("Пицца", 500m, 1m));
                 front.AddGuest(order.Id, "Гость", Harness.Phone);
+                var anonymous = front.CreateOrder(("Чай", 100m, 1m));
 
                 front.Bill(order.Id);
+                PluginContext.ConnectionConfig.JoinUsUrl = string.Empty;
+                front.Bill(anonymous.Id);
 
                 Assert.Null(front.BillCheques.Single(item => item.OrderId == order.Id).Cheque.AfterFooter);
+                Assert.Empty(front.BillCheques.Single(item => item.OrderId == anonymous.Id).Cheque.AfterFooter.Nodes());
             }
         }
 

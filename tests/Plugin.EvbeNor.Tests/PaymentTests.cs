@@ -11,7 +11,7 @@ namespace Plugin.EvbeNor.Tests
     public class PaymentTests
     {
         [Fact]
-        public void PaymentScreen_AddsTheBonusPaymentOfTheReserve_OnlyForAnOrderWithBonuses()
+        public void PaymentScreen_AddsTheBonusPaymentOfTheReserve_OnceAndOnlyForAnOrderWithBonuses()
         {
             var front = Harness.Front();
             using (new NavigatingScreenHandler())
@@ -22,6 +22,8 @@ namespace Plugin.EvbeNor.Tests
                 var without = front.CreateOrder(("Пицца", 500m, 2m));
                 front.AddGuest(without.Id, "Гость", Harness.Phone);
 
+                front.GoToPaymentScreen(withBonuses.Id);
+                front.CloseOrderScreen();
                 front.GoToPaymentScreen(withBonuses.Id);
                 front.CloseOrderScreen();
                 front.GoToPaymentScreen(without.Id);
@@ -50,15 +52,20 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void PaymentLimit_OfAWalletThePosDoesNotKnow_IsZero()
+        public void PaymentLimit_OfAWalletThePosDoesNotKnow_IsZero_AndWithThePosDisabled_IsNotAsked()
         {
             var front = Harness.Front();
             var order = front.CreateOrder(("Пицца", 500m, 1m));
+            var other = front.CreateOrder(("Пицца", 500m, 1m));
+            PluginContext.PosConfig.IsEnabled = false;
+            other.UpdatePaymentLimits(PluginContext.Operations);
+            PluginContext.PosConfig.IsEnabled = true;
             PluginContext.PosConfig.WalletId = System.Guid.NewGuid();
 
             order.UpdatePaymentLimits(PluginContext.Operations);
 
             Assert.Equal(0m, order.GetMainPaymentLimit().MaxSum);
+            Assert.Null(other.GetCurrentVersion().GetMainPaymentLimit());
         }
 
         [Fact]

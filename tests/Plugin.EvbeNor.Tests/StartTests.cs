@@ -35,6 +35,8 @@ namespace Plugin.EvbeNor.Tests
             Assert.True(PluginContext.ConnectionConfig.Enable);
             Assert.Equal("BIT-0001", PluginContext.ConnectionConfig.RestaurantCode);
             Assert.Equal(Harness.JoinUsUrl, PluginContext.ConnectionConfig.JoinUsUrl);
+            Assert.StartsWith("oNu7l9V0", PluginContext.ConnectionConfig.Key);
+            Assert.Equal(Guid.Parse("729da68e-faa3-4374-a2fa-ac541aa4556b"), PluginContext.PosConfig.WalletId);
             Assert.Equal("bit-pos", PluginContext.PosConfig.Login);
             Assert.Equal("pos-secret-7001", PluginContext.PosConfig.Password);
             Assert.True(Harness.Eventually(() => Harness.CableSubscribers() > subscribers));

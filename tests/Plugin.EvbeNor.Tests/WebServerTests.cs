@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -65,9 +67,29 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void AddGuest_DecryptsTheGuestWithTheConnectionKey_AndChecksTheGuestIn()
+        public void BadRequests_AnswerWithTheirCodes()
+        {
+            string raw;
+            using (var client = new TcpClient("127.0.0.1", Port))
+            {
+                var stream = client.GetStream();
+                var request = Encoding.ASCII.GetBytes("GARBAGE\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                raw = new StreamReader(stream).ReadToEnd();
+            }
+
+            var unknown = Get($"/v1/order/to_bill?order_id={Guid.NewGuid()}");
+
+            Assert.Contains("\"code\":400", raw.Replace(" ", ""));
+            Assert.Equal(HttpStatusCode.InternalServerError, unknown.Status);
+            Assert.Equal("EntityNotFoundException", (string)unknown.Body["Error"]);
+        }
+
+        [Fact]
+        public void AddGuest_TakesAPlainPhone_OrDecryptsTheGuestWithTheConnectionKey_AndChecksTheGuestIn()
         {
             _front.AddClient("Гость", Harness.Phone);
+            var plain = _front.CreateOrder(("Чай", 100m, 1m));
             var order = _front.CreateOrder(("Пицца", 500m, 2m));
             var key = PluginContext.ConnectionConfig.Key.Split(':');
             string guest;
@@ -83,6 +105,8 @@ namespace Plugin.EvbeNor.Tests
             order = order.GetCurrentVersion();
             Assert.Equal(_front.Clients.Single().Id, order.CustomerIds.Single());
             Assert.Equal(350m, order.GetPointsReserve());
+            Assert.Equal(HttpStatusCode.OK, Get($"/add_guest?orderId={plain.Id}&guest={Harness.Phone}").Status);
+            Assert.Equal(order.CustomerIds, plain.GetCurrentVersion().CustomerIds);
         }
 
         [Fact]
