@@ -11,12 +11,12 @@ namespace Plugin.EvbeNor.Tests
     public class PaymentTests
     {
         [Fact]
-        public void PaymentScreen_AddsTheBonusPaymentOfTheReserve_OnceAndOnlyForAnOrderWithBonuses()
+        public void PaymentScreen_AddsTheBonusPaymentOfTheReserve_ReplacingAnEarlierOne_OnlyForAnOrderWithBonuses()
         {
             var front = Harness.Front();
             using (new NavigatingScreenHandler())
             {
-                var withBonuses = front.CreateOrder(("Пицца", 500m, 2m));
+                var withBonuses = front.CreateOrder(("Чай", 100m, 1m));
                 front.AddGuest(withBonuses.Id, "Гость", Harness.Phone);
                 withBonuses.AsWithBonuses();
                 var without = front.CreateOrder(("Пицца", 500m, 2m));
@@ -24,10 +24,13 @@ namespace Plugin.EvbeNor.Tests
 
                 front.GoToPaymentScreen(withBonuses.Id);
                 front.CloseOrderScreen();
+                Assert.Equal(100m, ((PaymentItem)withBonuses.GetCurrentVersion().Payments.Single()).Sum);
+                front.AddItem(withBonuses.Id, "Пицца", 500m, 1m);
                 front.GoToPaymentScreen(withBonuses.Id);
                 front.CloseOrderScreen();
                 front.GoToPaymentScreen(without.Id);
 
+                // the earlier bonus payment is replaced by one of the new reserve
                 var payment = (PaymentItem)withBonuses.GetCurrentVersion().Payments.Single();
                 Assert.Equal("Бонусы BeInTouch", payment.Type.Name);
                 Assert.Equal(350m, payment.Sum);

@@ -55,7 +55,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 {
                     if (arg.Order.Payments.Any(item => item.Type.Id == iikoCard.Id))
                     {
-                        var editSession = PluginContext.Operations.CreateEditSession();
+                        var editSession = arg.OperationService.CreateEditSession();
 
                         arg.Order.Payments.ToList().ForEach(item =>
                         {
@@ -63,7 +63,7 @@ namespace Plugin.EvbeNor.App.Handlers
                             editSession.DeletePaymentItem(item, arg.Order);
                         });
 
-                        PluginContext.Operations.SubmitChanges(PluginContext.Credentials, editSession);
+                        arg.OperationService.SubmitChanges(PluginContext.Credentials, editSession);
                     }
                 }
                 catch (Exception ex)
@@ -99,7 +99,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 };
 
 
-                if (!arg.Order.Payments.Any(item => item.Type.Id == iikoCard.Id))
+                if (!arg.Order.GetCurrentVersion().Payments.Any(item => item.Type.Id == iikoCard.Id))
                 {
                     if (pointsReserve > decimal.Zero)
                     {
