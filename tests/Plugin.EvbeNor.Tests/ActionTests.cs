@@ -54,15 +54,16 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void CheckIn_AddsTheGuest_ReservesPoints_AndRepliesWithTheLimit()
+        public void CheckIn_AfterAFailedOne_AddsTheGuest_ReservesPoints_AndRepliesWithTheLimit()
         {
             _front.AddClient("Гость", Harness.Phone);
             var order = _front.CreateOrder(("Пицца", 100m, 2m));
-            var checkIn = Guid.NewGuid();
+            Guid checkIn = Guid.NewGuid(), checkInUnknownPhone = Guid.NewGuid();
 
+            Harness.Push("check_in", new { transaction_id = checkInUnknownPhone, order_iiko_id = order.Id, guest_phone = "+79009998877" });
             Harness.Push("check_in", new { transaction_id = checkIn, order_iiko_id = order.Id, guest_phone = Harness.Phone });
 
-            Assert.True(Harness.Eventually(() => Replied(checkIn, "check_in_info"), 30));
+            Assert.True(Harness.Eventually(() => Replied(checkInUnknownPhone, "check_in_exception") && Replied(checkIn, "check_in_info"), 30));
             Assert.Equal(200m, (decimal)Harness.Received("cable", checkIn).Single()["body"]["bonus_limit"]);
             Assert.Equal(200m, order.GetCurrentVersion().GetPointsReserve());
             Assert.Single(order.GetCurrentVersion().CustomerIds);

@@ -1,7 +1,7 @@
 // Clients.BeInTouch stand-in: the BiT action channel over ActionCable (actions in, replies out).
 using System;
 using System.Collections.Generic;
-using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using Awesome.ActionCable;
 using Clients.BeInTouch.Interfaces;
 using Clients.BeInTouch.Models;
@@ -41,15 +41,28 @@ namespace Clients.BeInTouch.Clients
             _webSocket = webSocket;
             _settings = settings;
             _logger = logger;
-            var actions = webSocket.Messages
-                .Where(m => m.Identifier == null || m.Identifier == Identifier)
-                .Select(m => m.Body as JObject).Where(b => b != null);
-            IObservable<JObject> Of(string action) => actions.Where(b => (string)b["action"] == action)
-                .Do(b => _logger.Information("BiT action {Action}", b.ToString(Formatting.None)))
-                .Select(b => b["data"] as JObject ?? new JObject());
-            OnUpdatePosProperties = Of("update_pos_properties").Select(d => d.ToObject<DataObject>());
-            OnBonusesSpend = Of("bonuses_spend").Select(d => ((Guid)d["transaction_id"], (Guid)d["order_iiko_id"]));
-            OnCheckIn = Of("check_in").Select(d => ((Guid)d["transaction_id"], (Guid)d["order_iiko_id"], (string)d["guest_phone"]));
+            var onUpdatePosProperties = new Subject<DataObject>();
+            var onBonusesSpend = new Subject<(Guid, Guid)>();
+            var onCheckIn = new Subject<(Guid, Guid, string)>();
+            var actions = new Dictionary<string, Action<JObject>>
+            {
+                ["update_pos_properties"] = d => onUpdatePosProperties.OnNext(d.ToObject<DataObject>()),
+                ["bonuses_spend"] = d => onBonusesSpend.OnNext(((Guid)d["transaction_id"], (Guid)d["order_iiko_id"])),
+                ["check_in"] = d => onCheckIn.OnNext(((Guid)d["transaction_id"], (Guid)d["order_iiko_id"], (string)d["guest_phone"]))
+            };
+            // Each action goes out through its own subject, called inside the socket's try/catch: a handler that
+            // throws is logged there and keeps its subscription (an operator chain would end it).
+            webSocket.Messages.Subscribe(m =>
+            {
+                if ((m.Identifier == null || m.Identifier == Identifier) && m.Body is JObject b && actions.TryGetValue((string)b["action"] ?? "", out var action))
+                {
+                    _logger.Information("BiT action {Action}", b.ToString(Formatting.None));
+                    action(b["data"] as JObject ?? new JObject());
+                }
+            });
+            OnUpdatePosProperties = onUpdatePosProperties;
+            OnBonusesSpend = onBonusesSpend;
+            OnCheckIn = onCheckIn;
         }
 
         public IObservable<DataObject> OnUpdatePosProperties { get; }
