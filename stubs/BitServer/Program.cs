@@ -31,7 +31,7 @@ var options = new JsonSerializerOptions { WriteIndented = true, Encoder = System
 string TokenOf(HttpRequest request)
 {
     var header = request.Headers.Authorization.ToString();
-    return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : request.Query["token"].ToString();
+    return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : "";
 }
 bool Valid(string token) => Guid.TryParse(token, out var guid) && data["tokens"]!.AsArray().Any(t => Guid.TryParse((string)t, out var known) && known == guid);
 void Record(string kind, string token, string id, JsonNode body, int status)
@@ -135,9 +135,6 @@ app.Map("/cable", async (HttpContext context) =>
                 case "subscribe":
                     lock (cable.Identifiers) if (!cable.Identifiers.Contains(identifier)) cable.Identifiers.Add(identifier);
                     await cable.Send(new JsonObject { ["identifier"] = identifier, ["type"] = "confirm_subscription" });
-                    break;
-                case "unsubscribe":
-                    lock (cable.Identifiers) cable.Identifiers.Remove(identifier);
                     break;
                 case "message":
                     JsonNode performed;

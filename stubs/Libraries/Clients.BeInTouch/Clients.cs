@@ -110,15 +110,8 @@ namespace Clients.BeInTouch.Clients
         /// <summary>Sends orders grouped by the parent kept in each order's external data "ParentOrderId" (a split order's source).</summary>
         public RestResponse SetOrderGroups(IEnumerable<IOrder> orders, IOperationService operationService, bool exceptGuestOrders, bool fullOrderGroups)
         {
-            Guid GroupOf(IOrder order) => ParentOf(order, operationService) ?? order.Id;
-            var selected = orders.Where(o => !exceptGuestOrders || o.CustomerIds?.Any() != true).ToList();
-            var groups = selected.GroupBy(GroupOf).Select(group =>
-            {
-                var members = group.ToList();
-                if (fullOrderGroups)
-                    members.AddRange(operationService.GetOrders().Where(o => members.All(m => m.Id != o.Id) && GroupOf(o) == group.Key));
-                return new { parent_id = group.Key, orders = members.Select(o => BitOrder(o, operationService)).ToList() };
-            }).ToList();
+            var groups = orders.GroupBy(o => ParentOf(o, operationService) ?? o.Id)
+                .Select(group => new { parent_id = group.Key, orders = group.Select(o => BitOrder(o, operationService)).ToList() }).ToList();
             return Send("api/v1/order_groups", Method.Post, JsonConvert.SerializeObject(groups));
         }
 

@@ -14,13 +14,6 @@ namespace Clients.BeInTouch.Helpers
                 return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(bytes, 0, bytes.Length));
         }
 
-        public static string Encrypt(string text, string key, string iv)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            using (var aes = Create(key, iv))
-                return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length));
-        }
-
         private static Aes Create(string key, string iv)
         {
             var aes = Aes.Create();

@@ -6,9 +6,9 @@ using Ninject.Modules;
 
 namespace Ninject
 {
-    public interface IKernel : IDisposable { T Get<T>(); }
+    public interface IKernel { T Get<T>(); }
 
-    public interface IContext { IKernel Kernel { get; } }
+    public interface IContext { }
 
     public interface IBindingToSyntax<T>
     {
@@ -35,7 +35,6 @@ namespace Ninject
         private Func<IContext, T> _method;
         private bool _singleton;
 
-        public IKernel Kernel { get; set; }
         public IBindingInSyntax<T> To<TImplementation>() where TImplementation : T { _implementation = typeof(TImplementation); return this; }
         public IBindingInSyntax<T> ToMethod(Func<IContext, T> method) { _method = method; return this; }
         public IBindingInSyntax<T> InSingletonScope() { _singleton = true; return this; }
@@ -58,7 +57,7 @@ namespace Ninject
         {
             var services = new ServiceCollection();
             foreach (var module in modules)
-                foreach (var binding in module.OnLoad(this))
+                foreach (var binding in module.OnLoad())
                     binding.Register(services);
             _provider = services.BuildServiceProvider();
         }
@@ -69,15 +68,11 @@ namespace Ninject
             {
                 if (_provider.GetService<Slot<T>>() is Slot<T> slot)
                     return slot.Value;
-                if (!typeof(T).IsAbstract && !typeof(T).IsInterface)
-                    return (T)ActivatorUtilities.CreateInstance(_provider, typeof(T)); // implicit self-binding
             }
             catch (ActivationException) { throw; }
             catch (Exception e) { throw new ActivationException($"Error activating {typeof(T).Name}: {e.Message}", e); }
             throw new ActivationException($"Error activating {typeof(T).Name}: no matching bindings are available.");
         }
-
-        public void Dispose() => _provider.Dispose();
     }
 }
 
@@ -87,20 +82,17 @@ namespace Ninject.Modules
     {
         private readonly List<IBinding> _bindings = new List<IBinding>();
 
-        public IKernel Kernel { get; private set; }
-
         public abstract void Load();
 
         public IBindingToSyntax<T> Bind<T>()
         {
-            var binding = new Binding<T> { Kernel = Kernel };
+            var binding = new Binding<T>();
             _bindings.Add(binding);
             return binding;
         }
 
-        internal IBinding[] OnLoad(IKernel kernel) // each kernel loads the module afresh
+        internal IBinding[] OnLoad() // each kernel loads the module afresh
         {
-            Kernel = kernel;
             _bindings.Clear();
             Load();
             return _bindings.ToArray();

@@ -14,7 +14,7 @@ namespace Serilog
 {
     public static class HttpSinkExtensions
     {
-        // Posts the events as JSON to requestUri; at most queueLimitBytes wait in the queue (null: no limit), the rest are dropped.
+        // Posts the events as JSON to requestUri (its one caller sets no queue limit).
         public static LoggerConfiguration Http(this LoggerSinkConfiguration sinkConfiguration, string requestUri, long? queueLimitBytes) =>
             sinkConfiguration.Sink(new HttpSink(requestUri, queueLimitBytes));
     }
@@ -22,16 +22,13 @@ namespace Serilog
     internal sealed class HttpSink : ILogEventSink, IDisposable
     {
         private readonly string _requestUri;
-        private readonly long _queueLimitBytes;
         private readonly BlockingCollection<string> _queue = new BlockingCollection<string>();
         private readonly HttpClient _client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         private readonly Thread _thread;
-        private long _queuedBytes;
 
         public HttpSink(string requestUri, long? queueLimitBytes)
         {
             _requestUri = requestUri;
-            _queueLimitBytes = queueLimitBytes ?? long.MaxValue;
             _thread = new Thread(Run) { IsBackground = true };
             _thread.Start();
         }
@@ -42,9 +39,7 @@ namespace Serilog
             {
                 var writer = new StringWriter();
                 new JsonFormatter(renderMessage: true).Format(logEvent, writer);
-                var json = writer.ToString().Trim();
-                if (Interlocked.Read(ref _queuedBytes) + json.Length <= _queueLimitBytes && _queue.TryAdd(json))
-                    Interlocked.Add(ref _queuedBytes, json.Length);
+                _queue.TryAdd(writer.ToString().Trim());
             }
             catch { }
         }
@@ -59,7 +54,6 @@ namespace Serilog
                     var count = 1;
                     for (; count < 100 && _queue.TryTake(out var next); count++)
                         batch.Append(',').Append(next);
-                    Interlocked.Add(ref _queuedBytes, count - batch.Length); // the batch less '[' and commas
                     using (var content = new StringContent(batch.Append(']').ToString(), Encoding.UTF8, "application/json"))
                         try { _client.PostAsync(_requestUri, content).GetAwaiter().GetResult().Dispose(); }
                         catch { } // failures are swallowed, as a log sink does
