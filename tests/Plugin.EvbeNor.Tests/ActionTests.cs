@@ -32,6 +32,8 @@ namespace Plugin.EvbeNor.Tests
             Assert.True(Harness.Eventually(() => PluginContext.PosConfig.Port == 7009));
             Assert.False(PluginContext.PosConfig.IsEnabled);
             Assert.Equal("bit-pos", PluginContext.PosConfig.Login);
+            Assert.True(Harness.Eventually(() => _front.Log.Lines.Any(line => line.Contains("Перезапуск PosApi"))));
+            Assert.DoesNotContain(_front.Log.Lines, line => line.Contains("Перезапуск PosApi") && line.Contains("pos-secret-7001"));
         }
 
         [Fact]

@@ -22,6 +22,10 @@ namespace Plugin.EvbeNor.Tests
                 Assert.True(request.GetParam("flag", true));
                 Assert.Null(request.GetParam("missing", null));
             }
+            using (var twice = RequestParams.Parse($"/orders?orderId=x&orderId={id}"))
+            {
+                Assert.Equal(id, twice.GetParam("orderId", Guid.Empty));
+            }
         }
 
         [Fact]

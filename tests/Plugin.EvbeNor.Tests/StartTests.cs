@@ -25,7 +25,7 @@ namespace Plugin.EvbeNor.Tests
         [Fact]
         public void Start_ConnectsToBit_TakesConnectionAndPosSettings_AndOpensTheActionChannel()
         {
-            Harness.Front();
+            var front = Harness.Front();
             var subscribers = Harness.CableSubscribers();
 
             var answer = EvbeNorConnectHelper.Connect();
@@ -39,6 +39,7 @@ namespace Plugin.EvbeNor.Tests
             Assert.Equal(Guid.Parse("729da68e-faa3-4374-a2fa-ac541aa4556b"), PluginContext.PosConfig.WalletId);
             Assert.Equal("bit-pos", PluginContext.PosConfig.Login);
             Assert.Equal("pos-secret-7001", PluginContext.PosConfig.Password);
+            Assert.DoesNotContain(front.Log.Lines, line => line.Contains("pos_config.xml") && line.Contains("pos-secret-7001"));
             Assert.True(Harness.Eventually(() => Harness.CableSubscribers() > subscribers));
             PluginContext.BeInTouchActionHandler.Close();
         }

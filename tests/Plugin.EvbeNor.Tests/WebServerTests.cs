@@ -52,8 +52,13 @@ namespace Plugin.EvbeNor.Tests
             Assert.Equal(HttpStatusCode.OK, orders.Status);
             Assert.Equal(new[] { open.Id }, orders.Body["Data"].Select(item => (Guid)item["Id"]));
             Assert.Contains(payments.Body, item => (string)item["Name"] == "Бонусы BeInTouch");
-            Assert.Equal(403, (int)Get("/orders", Guid.NewGuid().ToString()).Body["code"]);
-            Assert.Equal(501, (int)Get("/unknown").Body["code"]);
+            var forbidden = Get("/orders", Guid.NewGuid().ToString());
+            var unknown = Get("/unknown");
+
+            Assert.Equal(HttpStatusCode.Forbidden, forbidden.Status);
+            Assert.Equal(403, (int)forbidden.Body["code"]);
+            Assert.Equal(HttpStatusCode.NotImplemented, unknown.Status);
+            Assert.Equal(501, (int)unknown.Body["code"]);
         }
 
         [Fact]
@@ -67,7 +72,7 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void BadRequests_AnswerWithTheirCodes()
+        public void BadRequests_AndUnknownOrders_AnswerWithTheirCodes()
         {
             string raw;
             using (var client = new TcpClient("127.0.0.1", Port))
@@ -79,8 +84,15 @@ namespace Plugin.EvbeNor.Tests
             }
 
             var unknown = Get($"/v1/order/to_bill?order_id={Guid.NewGuid()}");
+            var unknownGuest = Get($"/add_guest?orderId={Guid.NewGuid()}&guest={Harness.Phone}");
+            var unknownLimits = Get($"/get_bonus_limits?orderId={Guid.NewGuid()}");
+            var unknownSet = Get($"/set_order_to_bill?orderId={Guid.NewGuid()}");
 
+            Assert.StartsWith("HTTP/1.1 400 Bad Request", raw);
             Assert.Contains("\"code\":400", raw.Replace(" ", ""));
+            Assert.Equal(HttpStatusCode.NotFound, unknownGuest.Status);
+            Assert.Equal(HttpStatusCode.NotFound, unknownLimits.Status);
+            Assert.Equal(HttpStatusCode.NotFound, unknownSet.Status);
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.Status);
             Assert.Equal("EntityNotFoundException", (string)unknown.Body["Error"]);
         }

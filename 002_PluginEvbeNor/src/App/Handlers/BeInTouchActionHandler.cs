@@ -65,7 +65,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 Login = data.PosLogin,
                 Password = data.PosPassword
             };
-            Log.Information("Перезапуск PosApi с новыми параметрами: {@Data}", data);
+            Log.Information("Перезапуск PosApi с новыми параметрами: {PosAddress}:{PosPort}, включен: {PosEnabled}", data.PosAddress, data.PosPort, data.PosEnabled);
         }
 
         #endregion

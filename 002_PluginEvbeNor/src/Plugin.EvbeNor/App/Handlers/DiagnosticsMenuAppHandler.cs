@@ -225,7 +225,6 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 if (!(PluginContext.PosConfig.IsEnabled ?? false))
                 {
-                    result.Status = DiagnosticsStatus.Error;
                     result.Information = "Работа с POS отключена, проверка пропущена";
                     return result;
                 }

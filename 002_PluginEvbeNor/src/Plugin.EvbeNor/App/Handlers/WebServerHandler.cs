@@ -239,6 +239,12 @@ namespace Plugin.EvbeNor.App.Handlers
             }
 
             var order = PluginContext.Operations.TryGetOrderById(orderId);
+            if (order == null)
+            {
+                WebServer.WebServerEngine.Send_NotFound(clientSocket, $"Order '{orderId}' not found.");
+                return;
+            }
+
             if (order.Status != OrderStatus.New) // для перепривязки заказ должен быть со статусом 'Новый'
             {
                 if (order.CustomerIds?.Any() == true)
@@ -272,7 +278,13 @@ namespace Plugin.EvbeNor.App.Handlers
         /// <param name="orderId">Идентификатор заказа.</param>
         private void GetBonusLimits(Socket clientSocket, Guid orderId)
         {
-            var order = PluginContext.Operations.GetOrders(false, false).Single(x => x.Id == orderId); // orderId == order.Id
+            var order = PluginContext.Operations.GetOrders(false, false).SingleOrDefault(x => x.Id == orderId); // orderId == order.Id
+            if (order == null)
+            {
+                WebServer.WebServerEngine.Send_NotFound(clientSocket, $"Order '{orderId}' not found.");
+                return;
+            }
+
             var paymentLimit = GetPaymentLimitOld(order);
             var json = new {Status = "200", OrderId = orderId.ToString(), Order = order, Data = paymentLimit, Reload = true}.ToJson(Formatting.Indented);
             WebServer.WebServerEngine.SendOkResponse(clientSocket, Encoding.UTF8.GetBytes(json), "application/json; charset=utf-8");
@@ -286,7 +298,7 @@ namespace Plugin.EvbeNor.App.Handlers
         private void SetOrderToBill(Socket clientSocket, Guid orderId)
         {
             var credentials = PluginContext.Credentials;
-            var order = PluginContext.Operations.GetOrders(false, false).Single(x => x.Id == orderId); // orderId == order.Id
+            var order = PluginContext.Operations.GetOrders(false, false).SingleOrDefault(x => x.Id == orderId); // orderId == order.Id
             if (order != null && order.Status == OrderStatus.Bill)
             {
                 WebServer.WebServerEngine.Send_BadRequest(clientSocket, $"Order '{orderId}' status is already bill.");

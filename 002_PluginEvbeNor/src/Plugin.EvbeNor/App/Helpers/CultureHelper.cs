@@ -25,9 +25,9 @@ namespace Plugin.EvbeNor.App.Helpers
                 var key = GetUICultureKey();
                 if (LastLangKey != key)
                 {
-                    LastLangKey = key;
                     var sourceObj = new Uri(string.Format(CultureStringsResPathFormat, key), UriKind.Relative);
                     var resDict = new ResourceDictionary { Source = sourceObj };
+                    LastLangKey = key;
                     LastResourceDictionary = resDict;
                     return resDict;
                 }

@@ -89,11 +89,11 @@ namespace Plugin.EvbeNor.App.Models
         [XmlElement]
         public int? Port { get; set; }
 
-        [JsonProperty("pos_login")]
+        [JsonIgnore]
         [XmlElement]
         public string Login => Credentials?.Login;
 
-        [JsonProperty("pos_password")]
+        [JsonIgnore]
         [XmlElement]
         public string Password => Credentials?.Password;
 

@@ -44,6 +44,6 @@ public class NullStringToVisibilityConverter : IBindingTypeConverter, IEnableLog
 		}
 
 		result = (Not) ? Visibility.Visible : Visibility.Collapsed;
-		return false;
+		return true;
 	}
 }

@@ -26,10 +26,12 @@ namespace Plugin.EvbeNor.App.Extensions.Order
             }
             catch (EntityAlreadyInUseException)
             {
-                PluginContext.Operations.TryEditCurrentOrder((arg) =>
+                var edited = PluginContext.Operations.TryEditCurrentOrder((arg) =>
                 {
                     arg.Item2.AddClientToOrder(PluginContext.Credentials, order, client);
                 });
+                if (!edited)
+                    throw;
             }
 
             return order;

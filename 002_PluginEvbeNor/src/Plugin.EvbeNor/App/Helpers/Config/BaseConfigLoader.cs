@@ -57,14 +57,14 @@ namespace Plugin.EvbeNor.App.Helpers.Config
             }
             finally
             {
-                Log.Information("Загружена локальная конфигурация {Name}: {@Config}", ConfigFileName, result);
+                Log.Information("Загружена локальная конфигурация {Name}: {Config}", ConfigFileName, GetConfigAsString(result));
             }
         }
 
         public virtual void Save(TConfig config)
         {
             File.WriteAllText(GetConfigFilePath(), config.ToXml(), Encoding.UTF8);
-            Log.Information("Локальная конфигурация {Name} сохранена: {@Config}", ConfigFileName, config);
+            Log.Information("Локальная конфигурация {Name} сохранена: {Config}", ConfigFileName, GetConfigAsString(config));
         }
 
         #endregion

@@ -219,7 +219,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_BadRequest(Socket clientSocket, string text = "Bad Request")
         {
-            Send_InternalServerError(clientSocket, new { code = 400, status = text });
+            Send_BadRequest(clientSocket, new { code = 400, status = text });
         }
 
         public void Send_Unauthorized<T>(Socket clientSocket, T value)
@@ -232,7 +232,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_Unauthorized(Socket clientSocket, string text = "Unauthorized")
         {
-            Send_InternalServerError(clientSocket, new { code = 401, status = text });
+            Send_Unauthorized(clientSocket, new { code = 401, status = text });
         }
 
         public void Send_Forbidden<T>(Socket clientSocket, T value)
@@ -246,7 +246,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_Forbidden(Socket clientSocket, string text = "Forbidden")
         {
-            Send_InternalServerError(clientSocket, new { code = 403, status = text });
+            Send_Forbidden(clientSocket, new { code = 403, status = text });
         }
 
         public void Send_NotFound<T>(Socket clientSocket, T value)
@@ -260,7 +260,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_NotFound(Socket clientSocket, string text = "Not Found")
         {
-            Send_InternalServerError(clientSocket, new { code = 404, status = text });
+            Send_NotFound(clientSocket, new { code = 404, status = text });
         }
 
         public void Send_TooManyRequests<T>(Socket clientSocket, T value)
@@ -274,7 +274,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_TooManyRequests(Socket clientSocket, string text = "Too Many Requests")
         {
-            Send_InternalServerError(clientSocket, new { code = 429, status = text });
+            Send_TooManyRequests(clientSocket, new { code = 429, status = text });
         }
 
         public void Send_InternalServerError<T>(Socket clientSocket, T value)
@@ -301,7 +301,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_NotImplemented(Socket clientSocket, string text = "Not Implemented")
         {
-            Send_InternalServerError(clientSocket, new { code = 501, status = text });
+            Send_NotImplemented(clientSocket, new { code = 501, status = text });
         }
 
         public void Send_BadGateway<T>(Socket clientSocket, T value)
@@ -315,7 +315,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         public void Send_BadGateway(Socket clientSocket, string text = "Bad Gateway")
         {
-            Send_InternalServerError(clientSocket, new { code = 502, status = text });
+            Send_BadGateway(clientSocket, new { code = 502, status = text });
         }
 
         public void Send_Ok(Socket clientSocket, object content, string contentType = "application/json; charset=utf-8")

@@ -35,7 +35,7 @@ public class RequestParams : IDisposable
 			.ToList()
 			.ForEach(i =>
 			{
-				_paramDict.Add(i.key, i.value);
+				_paramDict[i.key] = i.value;
 			});
 	}
 
