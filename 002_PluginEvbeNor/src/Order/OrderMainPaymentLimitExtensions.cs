@@ -48,7 +48,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                     });
 
                 TimeoutPolicy getWalletTimeoutPolicy = Policy
-                    .Timeout(3);
+                    .Timeout(3, TimeoutStrategy.Pessimistic);
 
                 order = order.GetCurrentVersion();
 

@@ -143,7 +143,7 @@ namespace Plugin.EvbeNor.App.Handlers
                     {
                         var resp = OrdersClient.DeleteOrder(orderId);
                         if(resp.IsSuccessful)
-                            DeletedOrdersIds.Add(orderId);
+                            lock (DeletedOrdersIds) DeletedOrdersIds.Add(orderId);
                     });
                 }
                 catch (Exception e)

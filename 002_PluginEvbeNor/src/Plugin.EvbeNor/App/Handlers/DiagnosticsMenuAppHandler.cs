@@ -169,7 +169,7 @@ namespace Plugin.EvbeNor.App.Handlers
             };
             try
             {
-                RestClient client = new RestClient(PluginContext.BeInTouchConfig.Server);
+                using RestClient client = new RestClient(PluginContext.BeInTouchConfig.Server);
                 var response = client.Execute(new RestRequest("/", Method.Get));
                 if (response.StatusCode == 0)
                 {

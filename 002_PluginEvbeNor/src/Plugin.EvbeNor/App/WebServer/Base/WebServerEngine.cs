@@ -173,7 +173,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
                 // parse the request
                 var methodEnd = strReceived.IndexOf(' ');
-                var versionStart = strReceived.LastIndexOf("HTTP", StringComparison.Ordinal);
+                var versionStart = strReceived.Split('\n')[0].LastIndexOf("HTTP", StringComparison.Ordinal);
 
                 if (methodEnd <= 0 || versionStart < methodEnd + 2)
                 {
