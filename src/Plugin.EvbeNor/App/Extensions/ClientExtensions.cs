@@ -9,7 +9,7 @@ namespace Plugin.EvbeNor.App.Extensions
 {
     public static class ClientExtensions
     {
-        public static decimal GetBalnce(this IClient client, IOrder order)
+        public static decimal GetBalance(this IClient client, IOrder order)
         {
             try
             {

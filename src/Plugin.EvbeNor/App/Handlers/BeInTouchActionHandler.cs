@@ -123,7 +123,7 @@ namespace Plugin.EvbeNor.App.Handlers
         {
             try
             {
-                orderIikoId.DoCheckn(guestPhone, out decimal bonusLimit);
+                orderIikoId.DoCheckIn(guestPhone, out decimal bonusLimit);
 
                 try
                 {

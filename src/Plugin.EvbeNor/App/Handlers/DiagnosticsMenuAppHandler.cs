@@ -99,7 +99,7 @@ namespace Plugin.EvbeNor.App.Handlers
             }
             catch (Exception ex)
             {
-                Log.Error(ex, ex.Message);;
+                Log.Error(ex, ex.Message);
             }
         }
 

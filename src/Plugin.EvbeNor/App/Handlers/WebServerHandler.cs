@@ -255,7 +255,7 @@ namespace Plugin.EvbeNor.App.Handlers
             }
 
             // Проверка на связь с бонусной программой регулируется внутри метода
-            orderId.DoCheckn(guest, out decimal sum);
+            orderId.DoCheckIn(guest, out decimal sum);
 
             Thread.Sleep(TimeSpan.FromSeconds(1));
             order = PluginContext.Operations.TryGetOrderById(orderId);

@@ -17,10 +17,10 @@ namespace Plugin.EvbeNor.App.Helpers
         
         public static ConnectResponse Connect()
         {
-            var lookupBeIns = PluginContext.WebServerConfig.Ips;
+            var ips = PluginContext.WebServerConfig.Ips;
             if (PluginContext.WebServerConfig.EnabledDemo)
             {
-                lookupBeIns = lookupBeIns.Prepend(PluginContext.WebServerConfig.DemoIp).Distinct().ToArray();
+                ips = ips.Prepend(PluginContext.WebServerConfig.DemoIp).Distinct().ToArray();
             }
             
             var connectResponse = PluginContext.AppCache.Get<ConnectResponse>("ConnectResponse");
@@ -30,7 +30,7 @@ namespace Plugin.EvbeNor.App.Helpers
                 return connectResponse;
             }
             var restResponse = PluginContext.BitAuthClient.Connect(
-                lookupBeIns,
+                ips,
                 PluginContext.WebServerConfig.Port,
                 Version.Parse("2.24.9"),
                 PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);

@@ -19,17 +19,17 @@ public class SendOrdersToBitWorker : BaseWorker
 	/// <summary>
 	/// Хранит массив отправленных ревизий для отслеживания оставшихся после перебоев в пинге заказов для передачи через резервный механизм.
 	/// </summary>
-	private List<int>? _sendedRevisions;
+	private List<int>? _sentRevisions;
 
 	public SendOrdersToBitWorker(TimeSpan interval, bool isRun = true) : base(nameof(SendOrdersToBitWorker), interval, isRun, Log.Logger)
 	{
 	}
 
-	private void SentOrder(IOrder order)
+	private void SendOrder(IOrder order)
 	{
 		if (order is IDeliveryOrder deliveryOrder)
 		{
-			SentOrder(deliveryOrder, deliveryOrder.Client, deliveryOrder.Phone);
+			SendOrder(deliveryOrder, deliveryOrder.Client, deliveryOrder.Phone);
 		}
 		else
 		{
@@ -37,7 +37,7 @@ public class SendOrdersToBitWorker : BaseWorker
 			var client = PluginContext.Operations.TryGetClientById(id);
 			var phone = client?.Phones?.FirstOrDefault(item => item.IsMain)?.Value ?? string.Empty;
 
-			SentOrder(order, client!, phone);
+			SendOrder(order, client!, phone);
 		}
 	}
 
@@ -89,7 +89,7 @@ public class SendOrdersToBitWorker : BaseWorker
 		}
 	}
 
-	private void SentOrder(IOrder order, IClient client, string phone)
+	private void SendOrder(IOrder order, IClient client, string phone)
 	{
 		// Отправка заказа
 		var answer = PluginContext.OrdersClient.SetOrder(order.ToJson(client));
@@ -111,9 +111,9 @@ public class SendOrdersToBitWorker : BaseWorker
 			}
 
 			// Заполняем отправленые ревизии в первич порядке из всех имеющихся ревизий
-			if (_sendedRevisions is null)
+			if (_sentRevisions is null)
 			{
-				_sendedRevisions = PluginContext.Operations.GetOrders().Select(item => item.Revision).ToList();
+				_sentRevisions = PluginContext.Operations.GetOrders().Select(item => item.Revision).ToList();
 			}
 
 			// Если нет токена в конфигурации то ничего не делаем
@@ -123,7 +123,7 @@ public class SendOrdersToBitWorker : BaseWorker
 			}
 			PluginContext.Operations
 				.GetOrders()
-				.Where(item => !_sendedRevisions.Contains(item.Revision))
+				.Where(item => !_sentRevisions.Contains(item.Revision))
 				.Where(item => item.OpenTime.AddSeconds(20) < DateTime.Now)
 				.ToList()
 				.ForEach(order =>
@@ -131,8 +131,8 @@ public class SendOrdersToBitWorker : BaseWorker
 					try
 					{
 						Logger.Information("Найдена не отправленная версия ({Revision}) заказа {OrderNum}:{OrderId}", order.Revision, order.Number, order.Id);
-						SentOrder(order);
-						_sendedRevisions.Add(order.Revision);
+						SendOrder(order);
+						_sentRevisions.Add(order.Revision);
 					}
 					catch (Exception exception)
 					{

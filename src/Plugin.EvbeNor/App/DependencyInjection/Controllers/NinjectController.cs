@@ -10,9 +10,9 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Controllers
 
         private readonly NinjectModule Module;
 
-        public NinjectController(NinjectModule modul)
+        public NinjectController(NinjectModule module)
         {
-            this.Module = modul;
+            this.Module = module;
 
             this.ResetModule();
         }

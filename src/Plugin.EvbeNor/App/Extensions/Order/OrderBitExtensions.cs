@@ -84,7 +84,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// <returns>BIT-Заказ.</returns>
         public static Clients.BeInTouch.Models.Order ToBitOrder(this IOrder order, IClient client)
         {
-            var pOrder = new Clients.BeInTouch.Models.Order(order)
+            var bitOrder = new Clients.BeInTouch.Models.Order(order)
             {
                 BillCode = order.GetBillCode(),
                 IsBonusesSpend = order.GetIsBonusesSpend(),
@@ -94,15 +94,15 @@ namespace Plugin.EvbeNor.App.Extensions.Order
             {
                 if ( !(order is IDeliveryOrder) && client != null )
                 {
-                    pOrder.Client = client;
-                    pOrder.Phone = client.Phones?.FirstOrDefault()?.Value ?? string.Empty;
+                    bitOrder.Client = client;
+                    bitOrder.Phone = client.Phones?.FirstOrDefault()?.Value ?? string.Empty;
                 }
             }
             catch (Exception ex)
             {
                 Log.Error(ex, ex.Message);
             }
-            return pOrder;
+            return bitOrder;
         }
 
         /// <summary>
@@ -112,13 +112,12 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// <returns>BIT-Заказ.</returns>
         public static Clients.BeInTouch.Models.DeliveryOrder ToBitDeliveryOrder(this IDeliveryOrder order)
         {
-            var pOrder = new Clients.BeInTouch.Models.DeliveryOrder(order)
+            return new Clients.BeInTouch.Models.DeliveryOrder(order)
             {
                 BillCode = order.GetBillCode(),
                 IsBonusesSpend = order.GetIsBonusesSpend(),
                 PaymentLimit = order.GetPaymentLimit()
             };
-            return pOrder;
         }
     }
 }

@@ -71,8 +71,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                 var month = sessionOpenTime.Month * 100;
                 var sum = (order.Number + day + month) % 10000;
                 var orderCode = sum.ToString("0000");
-                var orderCodeBuider = $"{orderCode[1]}{orderCode[3]}{orderCode[0]}{orderCode[2]}";
-                return orderCodeBuider;
+                return $"{orderCode[1]}{orderCode[3]}{orderCode[0]}{orderCode[2]}";
             }
             catch (Exception ex)
             {
@@ -151,15 +150,15 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// <summary>
         /// Выполнение регистрации заказа.
         /// </summary>
-        public static void DoCheckn(this IOrder order, string guestPhone, out decimal outLimit)
+        public static void DoCheckIn(this IOrder order, string guestPhone, out decimal outLimit)
         {
-            DoCheckn(order.Id, guestPhone, out outLimit);
+            DoCheckIn(order.Id, guestPhone, out outLimit);
         }
         
         /// <summary>
         /// Выполнение регистрации заказа.
         /// </summary>
-        public static void DoCheckn(this Guid orderIikoId, string guestPhone, out decimal outLimit)
+        public static void DoCheckIn(this Guid orderIikoId, string guestPhone, out decimal outLimit)
         {
             outLimit = default;
             var orderIiko = PluginContext.Operations.TryGetOrderById(orderIikoId);
@@ -168,9 +167,9 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                 var childOrders = orderIikoId.GetChildOrders();
                 if ( childOrders.Any() )
                 {
-                    foreach ( var chaildOrder in childOrders )
+                    foreach ( var childOrder in childOrders )
                     {
-                        DoCheckn(chaildOrder, guestPhone, out var orderLimit);
+                        DoCheckIn(childOrder, guestPhone, out var orderLimit);
                         outLimit += orderLimit;
                     }
 

@@ -39,7 +39,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         {
             try
             {
-                RetryPolicy getWalletWaitAndRetryAsync = Policy
+                RetryPolicy getWalletWaitAndRetry = Policy
                     .Handle<Clients.IikoCard.Pos.Exceptions.WalletIdNotFoundException>()
                     .OrInner<Clients.IikoCard.Pos.Exceptions.PaymentLimitNotFoundException>()
                     .WaitAndRetry(10, item => TimeSpan.FromMilliseconds(500), (ex, timeSpan, retryNumber, context) =>
@@ -67,7 +67,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                     Serilog.Log.Information("Для поиска будет использован WalletId со значением: {WalletId}", mainWalletId);
 
                     var applicableMarketingCampaignInfo = getWalletTimeoutPolicy
-                        .Wrap(getWalletWaitAndRetryAsync)
+                        .Wrap(getWalletWaitAndRetry)
                         .Execute(() => order.GetWallet(mainWalletId.Value));
                     var programName = applicableMarketingCampaignInfo.ProgramName;
                     var paymentLimit = applicableMarketingCampaignInfo.PaymentLimit;

@@ -69,17 +69,17 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                 return;
             });
 
-            var maxSumСонsumption = orders
+            var maxSumConsumption = orders
                 .Sum(item => item.GetPointsReserve() ?? 0.0M);
 
             var bonusBalance = order.GetGuestBalance();
-            if (bonusBalance < maxSumСонsumption)
+            if (bonusBalance < maxSumConsumption)
             {
                 Serilog.Log.Warning("Общий резерв баллов превысил баланс гостя! Вероятно не удалось запросить баланс гостя. Order:{OrderNum}:{OrderId}", order.Number, order.Id);
                 return 0;
             }
 
-            var maxSumResult = bonusBalance - maxSumСонsumption;
+            var maxSumResult = bonusBalance - maxSumConsumption;
 
             maxSumResult = maxSumResult <= clientMaxSum
                 ? maxSumResult : clientMaxSum;

@@ -43,7 +43,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         {
             try
             {
-                return (bool)(order.GetExternalData<bool?>(WithBonusesKey) ?? false);
+                return order.GetExternalData<bool?>(WithBonusesKey) ?? false;
             }
             catch (Exception exception)
             {

@@ -22,7 +22,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
         private Socket _serverSocket;
 
-        private Thread _requestListenerT;
+        private Thread _requestListenerThread;
 
         public bool IsRunning { get; set; }
 
@@ -58,7 +58,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
                 return false;
             }
 
-            _requestListenerT = new Thread(() =>
+            _requestListenerThread = new Thread(() =>
             {
                 while (IsRunning)
                 {
@@ -109,7 +109,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
                 }
             });
 
-            _requestListenerT.Start();
+            _requestListenerThread.Start();
 
             try
             {
@@ -122,7 +122,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
                 ips = ips.Append("localhost");
 
-                var uris = ips.Select(item => new UriBuilder("http", item.ToString(), PluginContext.WebServerConfig.Port).Uri);
+                var uris = ips.Select(item => new UriBuilder("http", item, PluginContext.WebServerConfig.Port).Uri);
 
                 Log.Information("Webserver was started on: {@Uris}", uris.ToArray());
             }
@@ -153,9 +153,9 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
                 _serverSocket = null;
 
-                _requestListenerT.Abort();
+                _requestListenerThread.Abort();
 
-                _requestListenerT = null;
+                _requestListenerThread = null;
 
                 Log.Information("Web server was stopped");
             }

@@ -36,10 +36,10 @@ namespace Plugin.EvbeNor.App.Wpf.Views
 
             ViewModel = new DiagnosticsMenuAppViewModel(diagnostic, this);
 
-            this.WhenActivated(Disposables);
+            this.WhenActivated(BindControls);
         }
 
-        private void Disposables(CompositeDisposable disposable)
+        private void BindControls(CompositeDisposable disposable)
         {
             this.OneWayBind(ViewModel, x => x.DiagnosticsItems, x => x.DiagnosticsItemsControl.ItemsSource)
                 .DisposeWith(disposable);

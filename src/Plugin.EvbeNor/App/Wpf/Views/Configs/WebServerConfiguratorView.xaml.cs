@@ -44,14 +44,14 @@ namespace Plugin.EvbeNor.App.Wpf.Views.Configs
             CultureHelper.SetLanguageDictionary(this);
             ViewModel = new WebServerConfiguratorViewModel(viewManager, this);
 
-            this.WhenActivated(dd);
+            this.WhenActivated(BindControls);
         }
 
         #endregion
 
         #region Private methods
 
-        private void dd(CompositeDisposable disposable)
+        private void BindControls(CompositeDisposable disposable)
         {
             // Настройка параметров веб-сервера
             this
