@@ -20,9 +20,7 @@ namespace Plugin.EvbeNor.App.Extensions
                 var programName = paymentsInfo.Data.Infos.FirstOrDefault(info => info.WalletId == mainWalletId)?.ProgramName;
 
                 var walletInfo = PluginContext.GuestClient.GetWallets(phone);
-                decimal balance = walletInfo.Data.Wallets?.FirstOrDefault(item => item.Name.Equals(programName, StringComparison.OrdinalIgnoreCase))?.Balance ?? 0.0m;
-
-                return balance;
+                return walletInfo.Data.Wallets?.FirstOrDefault(item => item.Name.Equals(programName, StringComparison.OrdinalIgnoreCase))?.Balance ?? 0.0m;
             }
             catch (Exception ex)
             {

@@ -71,13 +71,11 @@ namespace Plugin.EvbeNor.App.Handlers
 
         internal DiagnosticsMenuAppHandler()
         {
-            var subscription = new CompositeDisposable
+            _subscription = new CompositeDisposable
             {
                 PluginContext.Operations.AddButtonToPluginsMenu(BitDiagnosticsString,OpenBitDiagnosticsButton),
                 PluginContext.Notifications.CafeSessionOpening.Subscribe(CafeSessionOpening)
             };
-
-            _subscription = subscription;
         }
 
         //при открытии смены, запускаем диагностику и при неудачном выпонении - открываем эту вкладку

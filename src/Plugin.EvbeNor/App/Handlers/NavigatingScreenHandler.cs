@@ -23,11 +23,10 @@ namespace Plugin.EvbeNor.App.Handlers
         
         internal NavigatingScreenHandler()
         {
-            var subscriptions = new CompositeDisposable
+            _subscriptions = new CompositeDisposable
             {
                 PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(OnNavigatingToPaymentScreen)
             };
-            _subscriptions = subscriptions;
         }
         
         /// <summary>

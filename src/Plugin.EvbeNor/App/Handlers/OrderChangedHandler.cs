@@ -37,7 +37,7 @@ namespace Plugin.EvbeNor.App.Handlers
         
         private void SetUp()
         {
-            var subscriptions = new CompositeDisposable
+            _subscriptions = new CompositeDisposable
             {
                 Notifications.OrderChanged.Subscribe(SetParentId),
                 Notifications.BeforeOrderBill.Subscribe(OnBeforeOrderBill),
@@ -46,7 +46,6 @@ namespace Plugin.EvbeNor.App.Handlers
                 Notifications.OrderStorned.Subscribe(arg => OnDeleteOrder(arg.Item1)),
                 Notifications.BeforeDeleteOrder.Subscribe(arg => OnDeleteOrder(arg.Item1))
             };
-            _subscriptions = subscriptions;
         }
         
         private void SetParentId(Resto.Front.Api.Data.Common.EntityChangedEventArgs<IOrder> eventArgs)
@@ -206,12 +205,11 @@ namespace Plugin.EvbeNor.App.Handlers
             var orderDescription = $"{ConnectionConfig.RestaurantCode}#{orderCode}";
 
             var uriBuilder = new UriBuilder(ConnectionConfig.JoinUsUrl) {Query = "order_code=" + code};
-            var myUri = uriBuilder.Uri;
 
             var doc = new XElement("doc");
             doc.Add(new XElement("center", new XElement("f0", "Для получения бонусов")));
             doc.Add(new XElement("center", new XElement("f0", "Отсканируйте QR-код")));
-            doc.Add(new XElement("qrcode", new XAttribute("size", "medium"), new XAttribute("correction", "medium"), myUri.ToString()));
+            doc.Add(new XElement("qrcode", new XAttribute("size", "medium"), new XAttribute("correction", "medium"), uriBuilder.Uri.ToString()));
             doc.Add(new XElement("np"));
 
             doc.Add(new XElement("center", new XElement("f0", "Или введите код вручную")));

@@ -20,13 +20,11 @@ namespace Plugin.EvbeNor.App.Handlers
 
         internal PluginButtonsHandler()
         {
-            var subscription = new CompositeDisposable
+            _subscription = new CompositeDisposable
             {
                 Operations.AddButtonToPluginsMenu(EvbeNorConfigString, OpenEvbeNorConfigurator),
                 Operations.AddButtonToPluginsMenu(WebServerConfigString, OpenWebServerConfigurator)
             };
-            
-            _subscription = subscription;
         }
 
         private void OpenEvbeNorConfigurator((IViewManager, Resto.Front.Api.IReceiptPrinter) arg)

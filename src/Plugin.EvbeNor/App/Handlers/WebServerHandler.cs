@@ -372,17 +372,10 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 if (order.Status != OrderStatus.Closed && order.Status != OrderStatus.Bill)
                 {
-                    const decimal notBillMaxSum = 0;
-                    const decimal notBillMinSum = 0;
-                    const decimal notBillDepositMaxSum = 0;
-                    const decimal notBillDepositMinSum = 0;
-                    const int notBillStatus = 505;
-                    const int notBillDepositStatus = notBillStatus;
                     const string notBillError = "Невозможно получить бонусные лимиты так как заказ не 'Пречек'";
-                    const string notBillDepositError = notBillError;
                     return new
                     {
-                        Status = notBillStatus, DepositStatus = notBillDepositStatus, Error = notBillError, DepositError = notBillDepositError, MaxSum = notBillMaxSum, DepositMaxSum = notBillDepositMaxSum, MinSum = notBillMinSum, DepositMinSum = notBillDepositMinSum
+                        Status = 505, DepositStatus = 505, Error = notBillError, DepositError = notBillError, MaxSum = 0m, DepositMaxSum = 0m, MinSum = 0m, DepositMinSum = 0m
                     };
                 }
 
@@ -435,17 +428,9 @@ namespace Plugin.EvbeNor.App.Handlers
             catch (Exception ex)
             {
                 Log.Error(ex, ex.Message);
-                decimal depositMaxSum = 0;
-                decimal maxSum = 0;
-                decimal depositMinSum = 0;
-                decimal minSum = 0;
-                var status = 400;
-                var depositStatus = status;
-                var error = ex.Message;
-                var depositError = ex.Message;
                 return new
                 {
-                    Status = status, DepositStatus = depositStatus, Error = error, DepositError = depositError, MaxSum = maxSum, DepositMaxSum = depositMaxSum, MinSum = minSum, DepositMinSum = depositMinSum
+                    Status = 400, DepositStatus = 400, Error = ex.Message, DepositError = ex.Message, MaxSum = 0m, DepositMaxSum = 0m, MinSum = 0m, DepositMinSum = 0m
                 };
             }
         }

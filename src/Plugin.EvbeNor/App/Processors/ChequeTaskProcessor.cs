@@ -100,17 +100,16 @@ namespace Plugin.EvbeNor.App.Processors
                 document.Add(new XElement("center", new XElement("f2", "ПОДКЛЮЧИТЬСЯ К ПРОГРАММЕ ЛОЯЛЬНОСТИ")));
                 document.Add(new XElement("qrcode", new XAttribute("size", "medium"), new XAttribute("correction", "medium"), uri.ToString()));
 
-                var beforeDoCheckActionResult = new BeforeDoCheckActionResult();
-
-                beforeDoCheckActionResult.AfterCheque = new System.Collections.Generic.List<Document>
+                return new BeforeDoCheckActionResult
                 {
-                    new Document
+                    AfterCheque = new System.Collections.Generic.List<Document>
                     {
-                        Markup = document,
+                        new Document
+                        {
+                            Markup = document,
+                        },
                     },
                 };
-
-                return beforeDoCheckActionResult;
             }
             catch (UriFormatException)
             {

@@ -23,7 +23,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// </summary>
         /// <typeparam name="T">Тип записываемых данных во внешних данных заказа.</typeparam>
         /// <param name="order">Заказ.</param>
-        /// <param name="key">Ключ внешних данных заказ.а</param>
+        /// <param name="key">Ключ внешних данных заказа.</param>
         /// <param name="data">Данные для записи.</param>
         /// <param name="appCache">Кэш.</param>
         /// <returns>Заказ с записанными данными.</returns>
@@ -51,9 +51,9 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// <summary>
         /// Получить данные из кэша.
         /// </summary>
-        /// <typeparam name="T">Тип получаемых данных во внешних данных заказ.а</typeparam>
+        /// <typeparam name="T">Тип получаемых данных во внешних данных заказа.</typeparam>
         /// <param name="order">Заказ.</param>
-        /// <param name="key">Ключ внешних данных заказ.а</param>
+        /// <param name="key">Ключ внешних данных заказа.</param>
         /// <param name="appCache">Кэш.</param>
         /// <returns>Полученные данные.</returns>
         private static OrderExternalData<T> GetExternalDataFromCache<T>(this IOrder order, string key, IAppCache appCache)
@@ -71,13 +71,13 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         }
 
         /// <summary>
-        /// Попытаться записать внешние данные заказ.а
+        /// Попытаться записать внешние данные заказа.
         /// </summary>
-        /// <typeparam name="T">Тип записываемых данных во внешних данных заказ.а</typeparam>
+        /// <typeparam name="T">Тип записываемых данных во внешних данных заказа.</typeparam>
         /// <param name="order">Заказ.</param>
-        /// <param name="key">Ключ внешних данных заказ.а</param>
+        /// <param name="key">Ключ внешних данных заказа.</param>
         /// <param name="data">Данные для записи.</param>
-        /// <param name="operationService">Интерфейс свервиса взаимодействия с API iiko Front</param>
+        /// <param name="operationService">Интерфейс сервиса взаимодействия с API iiko Front</param>
         /// <returns>Заказ с записанными данными</returns>
         public static IOrder TrySetExternalData<T>(this IOrder order, string key, T data, IOperationService operationService)
         {
@@ -127,13 +127,13 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         }
         
         /// <summary>
-        /// Записать внешние данные заказ.а
+        /// Записать внешние данные заказа.
         /// </summary>
-        /// <typeparam name="T">Тип записываемых данных во внешних данных заказ.а</typeparam>
+        /// <typeparam name="T">Тип записываемых данных во внешних данных заказа.</typeparam>
         /// <param name="order">Заказ.</param>
-        /// <param name="key">Ключ внешних данных заказ.а</param>
+        /// <param name="key">Ключ внешних данных заказа.</param>
         /// <param name="data">Данные для записи.</param>
-        /// <param name="operationService">Интерфейс свервиса взаимодействия с API iiko Front</param>
+        /// <param name="operationService">Интерфейс сервиса взаимодействия с API iiko Front</param>
         /// <returns>Заказ с записанными данными.</returns>
         public static OrderExternalData<T> SetExternalData<T>(this IOrder order, string key, T data, IOperationService operationService)
         {

@@ -12,10 +12,8 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         {
             try
             {
-                order = order.UpdatePaymentLimits(PluginContext.Operations)
+                return order.UpdatePaymentLimits(PluginContext.Operations)
                     .TrySetExternalData(WithBonusesKey, true, PluginContext.Operations);
-
-                return order;
             }
             catch (Exception exception)
             {
@@ -28,9 +26,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         {
             try
             {
-                order = order.TrySetExternalData(WithBonusesKey, false, PluginContext.Operations);
-
-                return order;
+                return order.TrySetExternalData(WithBonusesKey, false, PluginContext.Operations);
             }
             catch (Exception exception)
             {

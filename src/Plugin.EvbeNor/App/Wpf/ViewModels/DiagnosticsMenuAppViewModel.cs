@@ -59,7 +59,7 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels
                 DiagnosticCommand.Execute()
                     .RunAsync(CancellationToken.None);
 
-                var composite = new CompositeDisposable
+                _disposables = new CompositeDisposable
                 {
                     CloseCommand
                         .ThrownExceptions
@@ -74,8 +74,6 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels
                             Log.Error(ex, ex.Message);
                         })
                 };
-
-                _disposables = composite;
             }
             catch (Exception ex)
             {

@@ -156,7 +156,7 @@ namespace Plugin.EvbeNor.App.Wpf.ViewModels.Configs
             
         private bool CanApply(string? demoIp, bool enabledDemo, int port, IEnumerable<string>? ipItems)
         {
-            if (port is < 0 or > 65535)
+            if (port is < IPEndPoint.MinPort or > IPEndPoint.MaxPort)
             {
                 return false;
             }
